@@ -1,0 +1,17 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace SideLoader
+{
+    // Stand-in for a SideLoader pack, which opens its asset bundles.
+    public class SLPack
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AssetBundle LoadAssetBundle(string directory, string file)
+        {
+            string path = Path.Combine(directory, file);
+            return File.Exists(path) ? AssetBundle.LoadFromFile(path) : null;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections;
+
+namespace UnityEngine
+{
+    // Stand-in for Unity's CustomYieldInstruction: the frame loop holds a coroutine while
+    // MoveNext, which is keepWaiting, is true.
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current { get { return null; } }
+        public bool MoveNext() { return keepWaiting; }
+        public void Reset() { }
+    }
+}

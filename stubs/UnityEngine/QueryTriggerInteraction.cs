@@ -1,0 +1,5 @@
+namespace UnityEngine
+{
+    // Stand-in for Unity's QueryTriggerInteraction.
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+}

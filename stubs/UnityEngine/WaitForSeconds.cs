@@ -1,0 +1,10 @@
+namespace UnityEngine
+{
+    // Stand-in for Unity's WaitForSeconds, whose delay is the field m_Seconds, as in Unity.
+    public sealed class WaitForSeconds
+    {
+        internal float m_Seconds;
+
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+}
