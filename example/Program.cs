@@ -1,3 +1,7 @@
+// The host's part: BepInEx's chain loader, Unity's player loop, SideLoader's start-up and one
+// level load of the game.
+// Usage: dotnet run --project example -- GAME_FOLDER [--defeat]
+
 using System;
 using System.IO;
 using System.Linq;
@@ -8,9 +12,6 @@ using FastLoad;
 using SideLoader;
 using UnityEngine;
 
-// The host's part: BepInEx's chain loader, Unity's player loop, SideLoader's start-up and one
-// level load of the game.
-// Usage: dotnet run --project example -- GAME_FOLDER [--defeat]
 public static class Program
 {
     public static int Main(string[] args)

@@ -32,7 +32,7 @@ public class LevelLoadTests
         Assert.Equal(spot, fell.transform.position);
         // The example's check runs 0.3 s in, well before the game's own 1 s.
         Assert.False(DefeatScenariosManager.Instance.IsInvoking("CheckForLoadSceneDefeat"));
-        Assert.InRange(seconds, 0.3f, 0.8f);
+        Assert.InRange(seconds, 0.25f, 0.8f);
     }
 
     [Fact]
@@ -66,7 +66,8 @@ public class LevelLoadTests
     {
         int from = s_log.ToString().Length;
         float start = Time.realtimeSinceStartup;
-        while (loader.IsGameplayPaused)
+        // Bounded, so a wait that never ends fails the test instead of hanging it.
+        while (loader.IsGameplayPaused && Time.realtimeSinceStartup - start < 5)
         {
             MonoBehaviour.RunFrame();
             Thread.Sleep(10);

@@ -1,3 +1,6 @@
+// Stand-in for BepInEx's plug-in base class: a log source and a config file named from the
+// plug-in's attribute.
+
 using System;
 using System.IO;
 using BepInEx.Configuration;
@@ -6,8 +9,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    // Stand-in for BepInEx's plug-in base class: a log source and a config file named from the
-    // plug-in's attribute.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()

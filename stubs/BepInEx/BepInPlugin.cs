@@ -1,9 +1,10 @@
+// Stand-in for BepInEx's plug-in attribute: the GUID names the config file, the name the log
+// source.
+
 using System;
 
 namespace BepInEx
 {
-    // Stand-in for BepInEx's plug-in attribute: the GUID names the config file, the name the log
-    // source.
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {

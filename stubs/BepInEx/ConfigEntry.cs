@@ -1,6 +1,7 @@
+// Stand-in for BepInEx's config entry: the value read from the file, or its default.
+
 namespace BepInEx.Configuration
 {
-    // Stand-in for BepInEx's config entry: the value read from the file, or its default.
     public sealed class ConfigEntry<T>
     {
         internal ConfigEntry(T value) { Value = value; }

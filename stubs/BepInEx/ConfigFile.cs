@@ -1,3 +1,6 @@
+// Stand-in for BepInEx's config file: "Key = value" lines under "[Section]" lines. An entry the
+// file does not hold is written to it with its default.
+
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -5,8 +8,6 @@ using System.IO;
 
 namespace BepInEx.Configuration
 {
-    // Stand-in for BepInEx's config file: "Key = value" lines under "[Section]" lines. An entry the
-    // file does not hold is written to it with its default.
     public sealed class ConfigFile
     {
         private readonly string m_path;

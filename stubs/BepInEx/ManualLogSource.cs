@@ -1,8 +1,9 @@
+// Stand-in for BepInEx's log source: "[Level : source] text" lines on the console.
+
 using System;
 
 namespace BepInEx.Logging
 {
-    // Stand-in for BepInEx's log source: "[Level : source] text" lines on the console.
     public sealed class ManualLogSource
     {
         private readonly string m_source;

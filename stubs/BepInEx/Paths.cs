@@ -1,9 +1,10 @@
+// Stand-in for BepInEx's paths, which it sets from the game's BepInEx folder, making the
+// folders, as it starts.
+
 using System.IO;
 
 namespace BepInEx
 {
-    // Stand-in for BepInEx's paths, which it sets from the game's BepInEx folder, making the
-    // folders, as it starts.
     public static class Paths
     {
         public static string PluginPath { get; private set; }

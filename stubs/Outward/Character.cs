@@ -1,6 +1,7 @@
+// Stand-in for the game's Character: a body in the scene that the game can teleport.
+
 using UnityEngine;
 
-// Stand-in for the game's Character: a body in the scene that the game can teleport.
 public class Character : MonoBehaviour
 {
     public void Internal_SendTeleport(Vector3 position, Quaternion rotation)

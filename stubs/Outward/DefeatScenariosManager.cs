@@ -1,7 +1,8 @@
-using UnityEngine;
-
 // Stand-in for the game's DefeatScenariosManager: after a defeat the game loads a scene and sets
 // the defeat scenario up in a check it invokes a little later.
+
+using UnityEngine;
+
 public class DefeatScenariosManager : MonoBehaviour
 {
     private bool m_loadedSceneForDefeat;

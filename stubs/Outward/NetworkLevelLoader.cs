@@ -1,19 +1,16 @@
+// Stand-in for the game's NetworkLevelLoader: gameplay stays paused while a level loads, and the
+// end of the load waits a fixed delay before it unpauses.
+
 using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-// Stand-in for the game's NetworkLevelLoader: gameplay stays paused while a level loads, and the
-// end of the load waits a fixed delay before it unpauses.
 public class NetworkLevelLoader : MonoBehaviour
 {
     // The game's own delay, in seconds.
     private const float FinishDelay = 1f;
 
-    public static NetworkLevelLoader Instance { get; private set; }
-
     public bool IsGameplayPaused { get; private set; } = true;
-
-    private void Awake() { Instance = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator FinishLoadLevel()

@@ -1,7 +1,8 @@
+// Stand-in for the game's SplitScreenManager: the local players.
+
 using System.Collections.Generic;
 using UnityEngine;
 
-// Stand-in for the game's SplitScreenManager: the local players.
 public class SplitScreenManager : MonoBehaviour
 {
     public static SplitScreenManager Instance { get; private set; }

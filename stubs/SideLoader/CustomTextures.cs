@@ -1,10 +1,11 @@
+// Stand-in for SideLoader's texture loading: decodes the PNG on the calling thread.
+
 using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace SideLoader
 {
-    // Stand-in for SideLoader's texture loading: decodes the PNG on the calling thread.
     public static class CustomTextures
     {
         [MethodImpl(MethodImplOptions.NoInlining)]

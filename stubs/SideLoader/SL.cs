@@ -1,3 +1,6 @@
+// Stand-in for SideLoader's start-up: it loads every pack, each a folder named SideLoader
+// under the plug-in folder, then raises OnPacksLoaded.
+
 using System;
 using System.IO;
 using System.Linq;
@@ -6,8 +9,6 @@ using BepInEx.Logging;
 
 namespace SideLoader
 {
-    // Stand-in for SideLoader's start-up: it loads every pack, each a folder named SideLoader
-    // under the plug-in folder, then raises OnPacksLoaded.
     public static class SL
     {
         private static readonly ManualLogSource s_log = new ManualLogSource("SideLoader");

@@ -1,10 +1,11 @@
+// Stand-in for a SideLoader pack, which opens its asset bundles.
+
 using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace SideLoader
 {
-    // Stand-in for a SideLoader pack, which opens its asset bundles.
     public class SLPack
     {
         [MethodImpl(MethodImplOptions.NoInlining)]

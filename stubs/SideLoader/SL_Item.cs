@@ -1,6 +1,7 @@
+// Stand-in for one of SideLoader's XML templates.
+
 namespace SideLoader
 {
-    // Stand-in for one of SideLoader's XML templates.
     public class SL_Item
     {
         public int ItemID;

@@ -1,3 +1,6 @@
+// Stand-in for SideLoader's XML serializer cache: one XmlSerializer a type, each built with
+// every template type as an extra type.
+
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -5,8 +8,6 @@ using System.Xml.Serialization;
 
 namespace SideLoader
 {
-    // Stand-in for SideLoader's XML serializer cache: one XmlSerializer a type, each built with
-    // every template type as an extra type.
     public static class Serializer
     {
         public static Dictionary<Type, XmlSerializer> xmlCache = new Dictionary<Type, XmlSerializer>();

@@ -1,11 +1,12 @@
+// Stand-in for Unity's AssetBundle: a file opens as a bundle when it starts with Unity's
+// bundle signature; its contents are not read.
+
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's AssetBundle: a file opens as a bundle when it starts with Unity's
-    // bundle signature; its contents are not read.
     public sealed class AssetBundle : Object
     {
         public static AssetBundle LoadFromFile(string path)

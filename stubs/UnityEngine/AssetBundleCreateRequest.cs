@@ -1,9 +1,10 @@
+// Stand-in for Unity's AssetBundleCreateRequest: the bundle opens on a background thread, and
+// reading assetBundle waits for it.
+
 using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's AssetBundleCreateRequest: the bundle opens on a background thread, and
-    // reading assetBundle waits for it.
     public sealed class AssetBundleCreateRequest
     {
         private readonly Task<AssetBundle> m_open;

@@ -1,7 +1,8 @@
+// Stand-in for Unity's BoxCollider: a box of the given size around the centre, relative to
+// its transform's position.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's BoxCollider: a box of the given size around the centre, relative to
-    // its transform's position.
     public sealed class BoxCollider : Collider
     {
         public Vector3 center { get; set; }

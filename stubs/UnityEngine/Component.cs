@@ -1,9 +1,10 @@
+// Stand-in for Unity's Component. The live list is what the frame loop and physics walk.
+
 using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's Component. The live list is what the frame loop and physics walk.
     public class Component : Object
     {
         internal static readonly List<Component> s_live = new List<Component>();
@@ -17,7 +18,5 @@ namespace UnityEngine
             MethodInfo target = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (target != null) target.Invoke(this, null);
         }
-
-        internal override void OnDestroyed() { s_live.Remove(this); }
     }
 }

@@ -1,9 +1,10 @@
+// Stand-in for Unity's CustomYieldInstruction: the frame loop holds a coroutine while
+// MoveNext, which is keepWaiting, is true.
+
 using System.Collections;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's CustomYieldInstruction: the frame loop holds a coroutine while
-    // MoveNext, which is keepWaiting, is true.
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }

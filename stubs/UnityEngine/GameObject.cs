@@ -1,12 +1,10 @@
-using System.Collections.Generic;
+// Stand-in for Unity's GameObject: a layer and a transform; the components added to it join the
+// live ones.
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's GameObject: a layer, a transform and the components added to it.
     public sealed class GameObject : Object
     {
-        private readonly List<Component> m_components = new List<Component>();
-
         public GameObject(string name) { this.name = name; }
 
         public int layer { get; set; }
@@ -16,16 +14,10 @@ namespace UnityEngine
         {
             T component = new T();
             component.gameObject = this;
-            m_components.Add(component);
             Component.s_live.Add(component);
             // Unity calls Awake before AddComponent returns.
             component.Call("Awake");
             return component;
-        }
-
-        internal override void OnDestroyed()
-        {
-            foreach (Component component in m_components) component.OnDestroyed();
         }
     }
 }

@@ -1,9 +1,10 @@
+// Stand-in for Unity's ImageConversion, decoding through StbImageSharp.
+
 using System;
 using StbImageSharp;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's ImageConversion, decoding through StbImageSharp.
     public static class ImageConversion
     {
         // Resizes the texture to the image and fills it with RGBA32 rows bottom-up, as Unity

@@ -1,11 +1,12 @@
+// Stand-in for Unity's MonoBehaviour, with the part of Unity's player loop that runs it:
+// RunFrame is one frame.
+
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's MonoBehaviour, with the part of Unity's player loop that runs it:
-    // RunFrame is one frame.
     public class MonoBehaviour : Component
     {
         private sealed class Routine

@@ -1,16 +1,12 @@
+// Stand-in for Unity's Object.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's Object. Destroy takes a game object's components out of the frame loop
-    // and out of physics.
     public class Object
     {
         public string name { get; set; }
 
-        public static void Destroy(Object obj)
-        {
-            if (obj != null) obj.OnDestroyed();
-        }
-
-        internal virtual void OnDestroyed() { }
+        // Frees the object's native memory in Unity; nothing here holds any.
+        public static void Destroy(Object obj) { }
     }
 }

@@ -1,11 +1,12 @@
+// Stand-in for Unity's physics: the layer collision matrix, and rays against the live box
+// colliders, taken as axis-aligned boxes.
+
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's physics: the layer collision matrix, and rays against the live box
-    // colliders, taken as axis-aligned boxes.
     public static class Physics
     {
         private static readonly bool[,] s_ignored = new bool[32, 32];

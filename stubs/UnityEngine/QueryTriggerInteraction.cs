@@ -1,5 +1,6 @@
+// Stand-in for Unity's QueryTriggerInteraction.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's QueryTriggerInteraction.
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 }

@@ -1,10 +1,11 @@
+// Stand-in for Unity's Texture2D: the raw data stays in memory, as no GPU is here, and no mip
+// levels are built.
+
 using BCnEncoder.Encoder;
 using BCnEncoder.Shared;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's Texture2D: the raw data stays in memory, as no GPU is here, and no mip
-    // levels are built.
     public sealed class Texture2D : Object
     {
         private byte[] m_data = new byte[0];

@@ -1,8 +1,9 @@
+// Stand-in for Unity's Time: a real clock from start-up.
+
 using System.Diagnostics;
 
 namespace UnityEngine
 {
-    // Stand-in for Unity's Time: a real clock from start-up.
     public static class Time
     {
         private static readonly Stopwatch s_clock = Stopwatch.StartNew();

@@ -1,6 +1,7 @@
+// Stand-in for Unity's Transform: a world position and rotation, and a parent.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's Transform: a world position and rotation, and a parent.
     public sealed class Transform
     {
         public Vector3 position { get; set; }

@@ -1,6 +1,7 @@
+// Stand-in for Unity's Vector3.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's Vector3.
     public struct Vector3
     {
         public float x, y, z;

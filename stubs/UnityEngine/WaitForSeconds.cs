@@ -1,6 +1,7 @@
+// Stand-in for Unity's WaitForSeconds, whose delay is the field m_Seconds, as in Unity.
+
 namespace UnityEngine
 {
-    // Stand-in for Unity's WaitForSeconds, whose delay is the field m_Seconds, as in Unity.
     public sealed class WaitForSeconds
     {
         internal float m_Seconds;
