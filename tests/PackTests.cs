@@ -20,7 +20,7 @@ public class PackTests : IDisposable
         Write("Texture2D/broken.png", "not a PNG"u8.ToArray());
         Write("Items/sword.xml", "<SL_Item><ItemID>1</ItemID><Name>Sword</Name></SL_Item>"u8.ToArray());
         Write("Recipes/sword.xml", "<SL_Recipe><UID>r1</UID><ResultItemID>1</ResultItemID></SL_Recipe>"u8.ToArray());
-        Write("AssetBundles/models", "UnityFS\0\0\0\0\x0007"u8.ToArray());
+        Write("AssetBundles/models", "UnityFS and its contents"u8.ToArray());
         Write("AssetBundles/models.manifest", "ManifestFileVersion: 0"u8.ToArray());
         Write("AssetBundles/readme.txt", "not a bundle"u8.ToArray());
     }
