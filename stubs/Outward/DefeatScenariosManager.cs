@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class DefeatScenariosManager : MonoBehaviour
 {
+    // Read by the plug-in through reflection, as the game keeps them private.
     private bool m_loadedSceneForDefeat;
     private string m_activeDefeatScenarioID;
 
