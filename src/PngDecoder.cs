@@ -49,8 +49,8 @@ namespace FastLoad
                 else if (type == "IEND") break;
             }
 
-            // Samples a pixel: grey, RGB, palette index, grey and alpha, RGBA for colour types 0, 2,
-            // 3, 4 and 6.
+            // Samples a pixel: 3 for RGB (type 2), 2 for grey and alpha (4), 4 for RGBA (6), else 1,
+            // a grey value (0) or a palette index (3).
             int channels = colour == 2 ? 3 : colour == 4 ? 2 : colour == 6 ? 4 : 1;
             int stride = (width * channels * depth + 7) / 8;
             // Filters look back one pixel, or one byte when a pixel is smaller than that.
