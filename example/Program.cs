@@ -46,8 +46,8 @@ public static class Program
             player.transform.position = new Vector3(i, 0, 0);
             players.LocalPlayers.Add(new SplitPlayer { AssignedCharacter = player.AddComponent<Character>() });
         }
-        // The check runs sooner than the game's own delay.
         DefeatScenariosManager defeats = new GameObject("DefeatScenariosManager").AddComponent<DefeatScenariosManager>();
+        // The check runs sooner than the game's own delay.
         if (defeat) defeats.LoadSceneForDefeat(0.3f);
         NetworkLevelLoader loader = new GameObject("NetworkLevelLoader").AddComponent<NetworkLevelLoader>();
         loader.StartCoroutine(loader.FinishLoadLevel());
