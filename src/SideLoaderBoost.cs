@@ -96,9 +96,11 @@ namespace FastLoad
         private static long s_texRetained;
         /// <summary>
         /// 256 MiB, or 268,435,456 bytes. Workers check this before decoding, so it can be exceeded
-        /// by up to one image per thread.
+        /// by up to one image per thread. It does not hold while the main thread waits for a job,
+        /// as that job may still be queued behind the images kept.
         /// </summary>
         private const long MaxRetained = 256L << 20;
+        private static bool s_texWaiting;
         private static int s_texHits, s_texMisses;
         private static long s_texWaitTicks;
 
@@ -211,7 +213,7 @@ namespace FastLoad
                     // keep only a bounded window of decoded images ahead of the consumer
                     lock (s_texLock)
                     {
-                        while (s_texRetained > MaxRetained) Monitor.Wait(s_texLock);
+                        while (s_texRetained > MaxRetained && !s_texWaiting) Monitor.Wait(s_texLock);
                     }
                     bool cached = false;
                     // A cache file that throws while being read is a miss, and the PNG is decoded
@@ -266,7 +268,11 @@ namespace FastLoad
                 // and counts as a miss.
                 s_textures.Remove(path);
                 long wait = System.Diagnostics.Stopwatch.GetTimestamp();
+                // Frees workers blocked on MaxRetained, so the queued job is reached.
+                s_texWaiting = true;
+                Monitor.PulseAll(s_texLock);
                 while (!job.Done) Monitor.Wait(s_texLock);
+                s_texWaiting = false;
                 s_texWaitTicks += System.Diagnostics.Stopwatch.GetTimestamp() - wait;
                 // Releasing the bytes and pulsing lets workers blocked on MaxRetained continue.
                 s_texRetained -= job.Bytes;
