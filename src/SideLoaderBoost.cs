@@ -252,14 +252,13 @@ namespace FastLoad
             }
         }
 
-        private static bool LoadTexturePrefixImpl(string __0, bool __1, bool __2, ref Texture2D __result)
+        private static bool LoadTexturePrefixImpl(string file, bool mipmap, bool linear, ref Texture2D result)
         {
-            // When the second argument is true, or the path is null, SideLoader's own code loads
-            // the texture.
-            if (__0 == null | __1) return true; // SideLoader's own code handles these
+            // When mipmap is true, or the file is null, SideLoader's own code loads the texture.
+            if (file == null || mipmap) return true;
             string path;
             // GetFullPath throws on invalid paths, and such a path goes to SideLoader.
-            try { path = Key(__0); } catch { return true; }
+            try { path = Key(file); } catch { return true; }
             TexJob job;
             lock (s_texLock)
             {
@@ -281,7 +280,7 @@ namespace FastLoad
             Texture2D tex;
             if (job.Dxt5 != null)
             {
-                tex = new Texture2D(job.Width, job.Height, TextureFormat.DXT5, false, __2);
+                tex = new Texture2D(job.Width, job.Height, TextureFormat.DXT5, false, linear);
                 tex.LoadRawTextureData(job.Dxt5);
                 tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);
                 s_texFromCache++;
@@ -291,7 +290,7 @@ namespace FastLoad
                 PngDecoder.Image img = job.Image;
                 // The background decode failed, so SideLoader decodes the file.
                 if (img == null) { s_texMisses++; return true; }
-                tex = new Texture2D(img.Width, img.Height, TextureFormat.RGBA32, false, __2);
+                tex = new Texture2D(img.Width, img.Height, TextureFormat.RGBA32, false, linear);
                 tex.LoadRawTextureData(img.Rgba);
                 // DXT5 encodes 4x4 blocks, so only sizes that are multiples of 4 are compressed
                 // and cached. Other sizes stay RGBA32 and are decoded again on every launch.
@@ -303,10 +302,10 @@ namespace FastLoad
                 tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);
             }
             // Decodes the PNG three more times on the main thread, so it adds start-up time.
-            if (Plugin.On(Plugin.SlVerify, "slverify")) Verify(__0, __2, tex);
+            if (Plugin.On(Plugin.SlVerify, "slverify")) Verify(file, linear, tex);
             s_texHits++;
-            __result = tex;
-            // Returning false skips SideLoader's LoadTexture and keeps __result.
+            result = tex;
+            // Returning false skips SideLoader's LoadTexture, which then returns result.
             return false;
         }
 
@@ -453,19 +452,19 @@ namespace FastLoad
             }
         }
 
-        private static bool GetXmlSerializerPrefixImpl(Type __0, ref XmlSerializer __result)
+        private static bool GetXmlSerializerPrefixImpl(Type type, ref XmlSerializer result)
         {
-            if (__0 == null) return true;
+            if (type == null) return true;
             System.Collections.IDictionary cache = XmlCache();
             // Once SideLoader has cached a serializer for this type, that instance is the one
             // returned, so one type keeps one serializer.
-            if (cache.Contains(__0)) return true; // SideLoader returns its own cached instance
+            if (cache.Contains(type)) return true; // SideLoader returns its own cached instance
             XmlJob job;
             Type[] types;
             lock (s_xmlLock)
             {
-                if (!s_xml.TryGetValue(__0, out job)) return true;
-                s_xml.Remove(__0);
+                if (!s_xml.TryGetValue(type, out job)) return true;
+                s_xml.Remove(type);
                 long wait = System.Diagnostics.Stopwatch.GetTimestamp();
                 while (!job.Done) Monitor.Wait(s_xmlLock);
                 s_xmlWaitTicks += System.Diagnostics.Stopwatch.GetTimestamp() - wait;
@@ -480,8 +479,8 @@ namespace FastLoad
             }
             // Stored in SideLoader's own cache, so later calls for this type take the early return
             // above.
-            cache[__0] = job.Serializer;
-            __result = job.Serializer;
+            cache[type] = job.Serializer;
+            result = job.Serializer;
             s_xmlHits++;
             return false;
         }
@@ -529,21 +528,21 @@ namespace FastLoad
             }
         }
 
-        private static bool LoadAssetBundlePrefixImpl(string __0, string __1, ref AssetBundle __result)
+        private static bool LoadAssetBundlePrefixImpl(string directory, string file, ref AssetBundle result)
         {
             string path;
-            try { path = Key(Path.Combine(__0, __1)); } catch { return true; }
+            try { path = Key(Path.Combine(directory, file)); } catch { return true; }
             AssetBundleCreateRequest request;
             if (!s_bundles.TryGetValue(path, out request)) return true;
             s_bundles.Remove(path);
             long wait = System.Diagnostics.Stopwatch.GetTimestamp();
             // Reading assetBundle before the request finishes stalls until it does, and that stall
             // is the measured wait.
-            __result = request.assetBundle;
+            result = request.assetBundle;
             s_bundleWaitTicks += System.Diagnostics.Stopwatch.GetTimestamp() - wait;
             // A bundle that could not be opened is left to SideLoader. Its request is already
             // removed, so it is never used twice.
-            if (__result == null) return true; // SideLoader loads it
+            if (result == null) return true; // SideLoader loads it
             s_bundleHits++;
             return false;
         }
