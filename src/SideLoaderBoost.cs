@@ -458,7 +458,7 @@ namespace FastLoad
             System.Collections.IDictionary cache = XmlCache();
             // Once SideLoader has cached a serializer for this type, that instance is the one
             // returned, so one type keeps one serializer.
-            if (cache.Contains(type)) return true; // SideLoader returns its own cached instance
+            if (cache.Contains(type)) return true;
             XmlJob job;
             Type[] types;
             lock (s_xmlLock)
@@ -542,7 +542,7 @@ namespace FastLoad
             s_bundleWaitTicks += System.Diagnostics.Stopwatch.GetTimestamp() - wait;
             // A bundle that could not be opened is left to SideLoader. Its request is already
             // removed, so it is never used twice.
-            if (result == null) return true; // SideLoader loads it
+            if (result == null) return true;
             s_bundleHits++;
             return false;
         }
