@@ -460,7 +460,6 @@ namespace FastLoad
             // returned, so one type keeps one serializer.
             if (cache.Contains(type)) return true;
             XmlJob job;
-            Type[] types;
             lock (s_xmlLock)
             {
                 if (!s_xml.TryGetValue(type, out job)) return true;
@@ -471,7 +470,7 @@ namespace FastLoad
             }
             // A serializer built with other extra types must not be handed out, so the current
             // list is read after the wait.
-            types = CurrentSlTypes();
+            Type[] types = CurrentSlTypes();
             if (job.Serializer == null || types.Length != s_xmlExtraTypes.Length || !types.SequenceEqual(s_xmlExtraTypes))
             {
                 s_xmlMisses++; // the build failed or the extra type list changed
