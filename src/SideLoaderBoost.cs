@@ -334,7 +334,7 @@ namespace FastLoad
                 return diff;
             }
             int compressedDiff = Compressed(false), refCompressedDiff = Compressed(true);
-            Plugin.Log.LogMessage("verify " + System.IO.Path.GetFileName(path) + ": decoded pixels vs LoadImage RGBA32: "
+            Plugin.Log.LogMessage("verify " + Path.GetFileName(path) + ": decoded pixels vs LoadImage RGBA32: "
                 + Fmt(pixelDiff) + " differing bytes; vs LoadImage DXT5: Compress(false) " + Fmt(compressedDiff)
                 + ", Compress(true) " + Fmt(refCompressedDiff) + ", " + string.Format("used texture {0} (reference format {1}, mips {2})", Fmt(Diff(ours.GetRawTextureData(), want)), reference.format, reference.mipmapCount));
             UnityEngine.Object.Destroy(rgba);
@@ -367,10 +367,10 @@ namespace FastLoad
         private static readonly object s_xmlLock = new object();
         private static readonly HashSet<string> s_requestedTypes = new HashSet<string>();
         private static bool s_typesDirty;
-        private static System.Type s_customTextures;
-        private static System.Type s_serializer;
-        private static System.Type s_slPack;
-        private static System.Type[] s_xmlExtraTypes;
+        private static Type s_customTextures;
+        private static Type s_serializer;
+        private static Type s_slPack;
+        private static Type[] s_xmlExtraTypes;
         private static int s_xmlHits, s_xmlMisses;
         private static long s_xmlWaitTicks;
 
