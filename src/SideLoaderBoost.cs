@@ -333,10 +333,10 @@ namespace FastLoad
                 UnityEngine.Object.Destroy(t);
                 return diff;
             }
-            int compressedDiff = Compressed(false), refCompressedDiff = Compressed(true);
+            int lowQualityDiff = Compressed(false), highQualityDiff = Compressed(true);
             Plugin.Log.LogMessage("verify " + Path.GetFileName(path) + ": decoded pixels vs LoadImage RGBA32: "
-                + Fmt(pixelDiff) + " differing bytes; vs LoadImage DXT5: Compress(false) " + Fmt(compressedDiff)
-                + ", Compress(true) " + Fmt(refCompressedDiff) + ", " + string.Format("used texture {0} (reference format {1}, mips {2})", Fmt(Diff(ours.GetRawTextureData(), want)), reference.format, reference.mipmapCount));
+                + Fmt(pixelDiff) + " differing bytes; vs LoadImage DXT5: Compress(false) " + Fmt(lowQualityDiff)
+                + ", Compress(true) " + Fmt(highQualityDiff) + ", " + string.Format("used texture {0} (reference format {1}, mips {2})", Fmt(Diff(ours.GetRawTextureData(), want)), reference.format, reference.mipmapCount));
             UnityEngine.Object.Destroy(rgba);
             UnityEngine.Object.Destroy(reference);
         }
