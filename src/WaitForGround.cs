@@ -38,14 +38,14 @@ namespace FastLoad
                 m_frames++;
 
                 bool allGrounded = true;
-                // 0.04 is a squared distance, so the threshold is 0.2 units.
                 foreach (var (chara, pos, rot) in m_players)
                 {
                     if (chara == null) continue;
                     // Readiness is judged at the recorded spot, the one a player gets sent back
                     // to, not where they stand now.
                     if (!GroundUnder(chara, pos)) allGrounded = false;
-                    // moved away and not standing on anything; put them back
+                    // moved away and not standing on anything; put them back. 0.04 is a squared
+                    // distance, so the threshold is 0.2 units.
                     if ((chara.transform.position - pos).sqrMagnitude > 0.04f &&
                         !GroundUnder(chara, chara.transform.position))
                         chara.Internal_SendTeleport(pos, rot);
